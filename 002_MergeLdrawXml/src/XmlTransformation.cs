@@ -1,0 +1,9 @@
+namespace MergeLdrawXml
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    class XmlTransformation
+    {
+    }
+}
