@@ -116,7 +116,7 @@ namespace ldd2ldraw
 
         public Ldd2Ldraw()
         {
-            path = Path.GetDirectoryName(GetType().Assembly.CodeBase.Remove(0, 8)) + @"\";
+            path = Path.GetDirectoryName(GetType().Assembly.Location) + Path.DirectorySeparatorChar;
             // The default mapping file is looked up next to the assembly, not in the working
             // directory. Main sets a -m value after construction, so that value replaces this one
             // and is used as given.
