@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -146,6 +147,10 @@ namespace MergeLdrawXml
                             default: log.Warn("Unparsed Node " + element.Name + " in " + at + "."); break;
                         }
                     }
+                    else
+                    {
+                        commentList.Add(node);
+                    }
                 }
             }
             XmlDocument newLdraw = new XmlDocument();
@@ -196,6 +201,11 @@ namespace MergeLdrawXml
                 }
                 ldrawMapping.AppendChild(newNode);
             }
+            foreach (XmlElement decoration in decorations.Values)
+            {
+                XmlNode newNode = newLdraw.ImportNode(decoration, true);
+                ldrawMapping.AppendChild(newNode);
+            }
             FileStream newFs = new FileStream("new_ldraw.xml", FileMode.Create, FileAccess.Write);
             newLdraw.Save(newFs);
             newFs.Close();
@@ -223,11 +233,9 @@ namespace MergeLdrawXml
             else if (stringValue.StartsWith("-.")) stringValue = "-0" + stringValue.Substring(1);
             else if (stringValue.StartsWith("+.")) stringValue = "0" + stringValue.Substring(1);
 
-            // The point is turned into a comma, so the parse relies on the current culture using
-            // ',' as its decimal separator. Under a culture with '.' as separator, "0.5" becomes
-            // "0,5", which is read as 5.
-            stringValue = stringValue.Replace('.', ',');
-            return Double.Parse(stringValue);
+            // Parsed with the invariant culture, so '.' is the decimal separator whatever the
+            // current culture is.
+            return Double.Parse(stringValue, CultureInfo.InvariantCulture);
         }
     }
 }
