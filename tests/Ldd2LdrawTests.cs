@@ -65,13 +65,15 @@ namespace Tests
         [Fact]
         public void ExtractsAndConvertsLxf()
         {
+            // The archive lies in a folder whose name has a capital: only the file name is lower-cased.
             string folder = Runner.NewFolder("mapping.xml");
-            WriteLxf(Path.Combine(folder, "model.lxf"));
-            Runner.Run(Converter, folder, "-i", "model.lxf", "-m", "mapping.xml");
+            string models = Directory.CreateDirectory(Path.Combine(folder, "Models")).FullName;
+            WriteLxf(Path.Combine(models, "Scene.lxf"));
+            Runner.Run(Converter, folder, "-i", "Models/Scene.lxf", "-m", "mapping.xml");
 
             Assert.Equal(File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "data", "sample.lxfml")),
-                         File.ReadAllText(Path.Combine(folder, "model.lxfml")));
-            Assert.Contains("1 4 0 -24 0 1 0 0 0 1 0 0 0 1 3001.dat", Lines(folder, "model.ldr"));
+                         File.ReadAllText(Path.Combine(models, "scene.lxfml")));
+            Assert.Contains("1 4 0 -24 0 1 0 0 0 1 0 0 0 1 3001.dat", Lines(models, "Scene.ldr"));
         }
 
         [Fact]

@@ -143,10 +143,11 @@ namespace ldd2ldraw
                     log.Debug("Found " + entry.Name);
                     if (entry.Name.ToLower().EndsWith(".lxfml"))
                     {
-                        // The extracted file takes the lowercased input path plus "ml", so
-                        // "Model.lxf" gives "model.lxfml". Each matching entry is written to this
-                        // same path and runs MapStream again, which rewrites the output file.
-                        string lxfml = inputFile.ToLower() + "ml";
+                        // The extracted file goes beside the input and takes its lowercased file
+                        // name plus "ml", so "Models/Scene.lxf" gives "Models/scene.lxfml". Each
+                        // matching entry is written to this same path and runs MapStream again,
+                        // which rewrites the output file.
+                        string lxfml = Path.Combine(Path.GetDirectoryName(inputFile), Path.GetFileName(inputFile).ToLower() + "ml");
 
                         log.Info("Extract " + entry.Name + ".");
 
