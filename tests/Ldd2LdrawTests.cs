@@ -112,7 +112,7 @@ namespace Tests
         public void Ld4dWritesProjectAndPackageWithTheJoints()
         {
             string folder = Runner.NewFolder("sample.lxfml", "mapping.xml");
-            string console = Runner.Run(Converter, folder, "-i", "sample.lxfml", "-m", "mapping.xml", "-ld4d");
+            string console = Runner.Run(Converter, folder, "-i", "./sample.lxfml", "-m", "mapping.xml", "-ld4d");
 
             Assert.True(File.Exists(Path.Combine(folder, "sample.mpd")));
             Assert.True(File.Exists(Path.Combine(folder, "sample.4pj")));

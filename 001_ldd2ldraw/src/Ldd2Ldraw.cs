@@ -330,9 +330,9 @@ namespace ldd2ldraw
 
             if (createLD4D)
             {
-                // Uses everything before the first dot, so "my.model.lxf" gives "my". The .4pj and
-                // .4pk files share this base name.
-                string fileName = inputFile.Split('.')[0];
+                // Uses the file name's text before its first dot, in the input's folder, so
+                // "models/my.model.lxf" gives "models/my". The .4pj and .4pk files share this base name.
+                string fileName = Path.Combine(Path.GetDirectoryName(inputFile), Path.GetFileName(inputFile).Split('.')[0]);
                 // An existing project file is left unchanged. Only the package file is written on
                 // every run.
                 if (!File.Exists(fileName + ".4pj"))
@@ -394,7 +394,7 @@ namespace ldd2ldraw
                 point = 0;
                 actor = 0;
 
-                log.Info("Create " + inputFile.Split('.')[0] + ".4pk Document.");
+                log.Info("Create " + fileName + ".4pk Document.");
                 ld4dDoc = new XmlDocument();
                 ld4dRoot = ld4dDoc.CreateElement("LD4DStudioPackage");
                 ld4dRoot.Attributes.Append(ld4dDoc.CreateAttribute("strucVer")).InnerText = "1.1";
@@ -491,8 +491,8 @@ namespace ldd2ldraw
 
             if (createLD4D)
             {
-                ld4dDoc.Save(inputFile.Split('.')[0] + ".4pk");
-                log.Info("Save " + inputFile.Split('.')[0] + ".4pk");
+                ld4dDoc.Save(Path.Combine(Path.GetDirectoryName(inputFile), Path.GetFileName(inputFile).Split('.')[0]) + ".4pk");
+                log.Info("Save " + Path.Combine(Path.GetDirectoryName(inputFile), Path.GetFileName(inputFile).Split('.')[0]) + ".4pk");
             }
 
             // Writes a separator line, then the buffered part lines, which include the "0 FILE"
@@ -1340,9 +1340,9 @@ namespace ldd2ldraw
 
                 if (ldd2Ldraw.OutputFile == null)
                 {
-                    // The default output name is the text before the first dot plus ".mpd" or
-                    // ".ldr", depending on the multi-model mode.
-                    ldd2Ldraw.OutputFile = ldd2Ldraw.InputFile.Split('.')[0] + (createMpd ? ".mpd" : ".ldr");
+                    // The default output name is the input file name's text before its first dot plus
+                    // ".mpd" or ".ldr", depending on the multi-model mode, in the input's folder.
+                    ldd2Ldraw.OutputFile = Path.Combine(Path.GetDirectoryName(ldd2Ldraw.InputFile), Path.GetFileName(ldd2Ldraw.InputFile).Split('.')[0]) + (createMpd ? ".mpd" : ".ldr");
                 }
 
                 ldd2Ldraw.DoConvert();
