@@ -22,14 +22,11 @@ namespace ldd2ldraw
         }
 
         /// <summary>
-        /// Flips this joint itself rather than building a new one, and returns the same instance.
+        /// Returns a new joint with From and To exchanged. This joint is left as it is.
         /// </summary>
         public Joint Swap()
         {
-            GroupRef tmp = this.From;
-            this.From = this.To;
-            this.To = tmp;
-            return this;
+            return new Joint(this.To, this.From, this.Type);
         }
     }
 
@@ -87,7 +84,7 @@ namespace ldd2ldraw
 
     public interface ISwapAble<T>
     {
-        // swap direction of the object
+        // a copy of the object with its direction swapped
         T Swap();
     }
 
@@ -125,7 +122,7 @@ namespace ldd2ldraw
 
         /// <summary>
         /// Edges that end at the node come back reversed, so the node is always From. Their value
-        /// is flipped through Swap on the stored value.
+        /// is a swapped copy of the stored value.
         /// </summary>
         public IEnumerable<Edge<T, U>> GetEdgesFrom(T from)
         {
@@ -139,8 +136,7 @@ namespace ldd2ldraw
                 }
                 else if (edge.To.Equals(from))
                 {
-                    // Swap acts on the value held by the stored edge, so that value's direction
-                    // changes with each such call.
+                    // Swap returns a copy, so the stored edge keeps its direction.
                     edgesFrom.Add(new Edge<T,U>(edge.To, edge.From, edge.Value.Swap()));
                 }
             }
