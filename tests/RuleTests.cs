@@ -25,6 +25,8 @@ namespace Tests
             Assert.Same(b, edge.From);
             Assert.Same(a, edge.To);
             Assert.Same(refB, edge.Value.From);
+            // Reading the edge from b leaves the stored joint as it was, so a's side still starts at refA.
+            Assert.Same(refA, graph.GetEdgesFrom(a).Single().Value.From);
             Assert.True(graph.RemoveEdge(b, a));
             Assert.Null(graph.GetFirstEdge());
         }
@@ -45,13 +47,14 @@ namespace Tests
             Assert.Equal(-30, turnZ.GetAngleZ(), 2);
             Assert.Equal(0, turnZ.GetAngleX(), 2);
 
-            // A quarter turn about Y leaves X and Z inseparable: X takes the whole rest, Z is 0.
+            // A quarter turn about Y leaves X and Z inseparable: X takes the whole rest, Z is 0. The
+            // angles are those the general formula gives just short of the lock.
             Matrix gimbal = new Matrix(0, 1, 0, Math.PI / 2);
             gimbal.Mul(new Matrix(1, 0, 0, Math.PI / 6));
-            Assert.Equal(-90, gimbal.GetAngleY());
-            Assert.Equal(30, gimbal.GetAngleX(), 2);
+            Assert.Equal(90, gimbal.GetAngleY());
+            Assert.Equal(-30, gimbal.GetAngleX(), 2);
             Assert.Equal(0, gimbal.GetAngleZ());
-            Assert.Equal(90, new Matrix(0, 1, 0, -Math.PI / 2).GetAngleY());
+            Assert.Equal(-90, new Matrix(0, 1, 0, -Math.PI / 2).GetAngleY());
         }
     }
 }

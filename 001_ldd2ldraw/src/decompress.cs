@@ -323,8 +323,8 @@ namespace ldd2ldraw
         public static void Lgl_V_Elim(double[,] a)
         {
             int n = 3;
-            // The loop subtracts into df but only the zeroing of a[i, m-1] changes the array.
-            int m = 3;
+            // Forward substitution on the augmented 3x4 system: column m-1 holds the right-hand side.
+            int m = 4;
             double df;
             int i = 1;
             while (i < n)
@@ -334,19 +334,19 @@ namespace ldd2ldraw
                 {
                     df -= (a[i, j] * a[j, m - 1]);
                 }
-                a[i, m - 1] = 0;
+                a[i, m - 1] = df;
                 i++;
             }
         }
 
         /// <summary>
-        /// Back substitution on a 3x3 system using a[i, m-1] as the right-hand side; fills x from
-        /// the last row up. Returns -(i+1) on a zero diagonal before dividing, otherwise 0.
+        /// Back substitution on the augmented 3x4 system using a[i, m-1] as the right-hand side;
+        /// fills x from the last row up. Returns -(i+1) on a zero diagonal before dividing, otherwise 0.
         /// </summary>
         public static int Lgl_R_Elim(double[,] a, double[] x)
         {
             int n = 3;
-            int m = 3;
+            int m = 4;
             double s;
             for (int i = n - 1; i >= 0; i--)
             {
@@ -418,7 +418,7 @@ namespace ldd2ldraw
         public double GetAngleX()
         {
             if (b[0, 0].Equals(0.0) && b[0, 1].Equals(0.0)) //skip n/0
-                return (Math.Atan2(b[1, 0], b[1, 1]) / Math.PI * 180);
+                return (Math.Sign(b[0, 2]) * Math.Atan2(b[1, 0], b[1, 1]) / Math.PI * 180);
             return (-Math.Atan2(b[1, 2], b[2, 2]) / Math.PI * 180);
 
         }
@@ -426,8 +426,8 @@ namespace ldd2ldraw
         {
             if (b[0, 0].Equals(0.0) && b[0, 1].Equals(0.0)) {
                 // Gimbal lock case: the hypotenuse below would be 0, so the sign of b[0,2] alone
-                // picks -90 or +90.
-                if (b[0, 2] < 0) //atan2(a,0)=±90°
+                // picks -90 or +90, as atan2(-b[0,2], 0) does.
+                if (b[0, 2] > 0) //atan2(a,0)=±90°
                     return -90.0;
                 else
                     return 90.0;
