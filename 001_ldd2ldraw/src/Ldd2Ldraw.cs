@@ -234,7 +234,7 @@ namespace ldd2ldraw
                                 catch (ArgumentException)
                                 {
                                     log.Warn("Multible definitions for the Material " + element.GetAttribute("lego") +
-                                             ". The first [" + materials[element.GetAttribute("lego")] +
+                                             ". The first [" + materials[element.GetAttribute("lego").ToLower()] +
                                              "] will be used!");
                                 }
                                 break;
@@ -248,7 +248,7 @@ namespace ldd2ldraw
                                 catch (ArgumentException)
                                 {
                                     log.Warn("Multible definitions for the Brick " + element.GetAttribute("lego") +
-                                             ". The first [" + bricks[element.GetAttribute("lego")] + "] will be used!");
+                                             ". The first [" + bricks[element.GetAttribute("lego").ToLower()] + "] will be used!");
                                 }
                                 break;
 
@@ -379,7 +379,7 @@ namespace ldd2ldraw
                     fourPjSw.WriteLine(" </Packages>");
                     fourPjSw.WriteLine(" <ClosedWindows>");
                     fourPjSw.WriteLine(
-                        "  <Window pos=\"1, 1, 800, 600\" order=\"0\" zOrder=\"0\" current=\"true\" aspectRatio=\"1.7800\" curMonitor=\"CameraForCharacter0\" ofsMonitor=\"CameraForCharacter0\" objID=\"monitor:prj:bigyellowmech:Animation0:Monitor0\">");
+                        "  <Window pos=\"1, 1, 800, 600\" order=\"0\" zOrder=\"0\" current=\"true\" aspectRatio=\"1.7800\" curMonitor=\"CameraForCharacter0\" ofsMonitor=\"CameraForCharacter0\" objID=\"monitor:prj:" + Path.GetFileNameWithoutExtension(fileName) + ":Animation0:Monitor0\">");
                     fourPjSw.WriteLine("   <MonitorCameras>");
                     fourPjSw.WriteLine(
                         "    <MonitorCamera name=\"CameraForCharacter0\" kbCtrlMode=\"lookat\" mouseCtrlMode=\"angles\"/>");
@@ -1269,7 +1269,7 @@ namespace ldd2ldraw
             double result;
             if (Double.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
                 return result;
-            throw new ApplicationException("Can not parse " + str + " to number!");
+            throw new FormatException("Can not parse " + str + " to number!");
         }
 
         private static void Main(string[] args)
