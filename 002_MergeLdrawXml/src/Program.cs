@@ -43,6 +43,7 @@ namespace MergeLdrawXml
                 // Opened with FileMode.Open, so a missing file throws and the merge stops.
                 FileStream fs = new FileStream(at, FileMode.Open, FileAccess.Read);
                 doc.Load(fs);
+                fs.Close();
                 log.Info("Read mappings...");
                 XmlElement root = doc.DocumentElement;
                 foreach (XmlNode node in root.ChildNodes)
