@@ -6,8 +6,8 @@ using System.Linq;
 namespace ldd2ldraw
 {
     /// <summary>
-    /// A typed link between two groups. Its direction can be flipped with Swap so that it can be
-    /// read from either end.
+    /// A typed link between two groups. Swap gives a reversed copy, so that it can be read from
+    /// either end.
     /// </summary>
     public class Joint : ISwapAble<Joint>
     {
