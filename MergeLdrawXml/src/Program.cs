@@ -171,12 +171,11 @@ namespace MergeLdrawXml
             // the matching brick, then the transformation.
             foreach (KeyValuePair<string, XmlElement> transformation in transformations)
             {
-                XmlElement newtransformation = transformation.Value;
                 if (diffbricks.Contains(transformation.Key))
                 {
                     continue;
                 }
-                XmlNode newNode = newLdraw.ImportNode(newtransformation, true);
+                XmlNode newNode = newLdraw.ImportNode(transformation.Value, true);
                 if (comments.ContainsKey(transformation.Key))
                 {
                     foreach ( XmlNode i in comments[transformation.Key] )

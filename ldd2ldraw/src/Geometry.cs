@@ -25,28 +25,23 @@ namespace ldd2ldraw
 
         public static Vector operator -(Vector a, Vector b)
         {
-            Vector tmp= new Vector(a.x - b.x, a.y - b.y, a.z - b.z);
-            return tmp;
+            return new Vector(a.x - b.x, a.y - b.y, a.z - b.z);
         }
         public static Vector operator +(Vector a, Vector b)
         {
-            Vector tmp = new Vector(a.x + b.x, a.y + b.y, a.z + b.z);
-            return tmp;
+            return new Vector(a.x + b.x, a.y + b.y, a.z + b.z);
         }
         public static Vector operator /(Vector a, double x)
         {
-            Vector b = new Vector(a.x / x, a.y / x, a.z / x);
-            return b;
+            return new Vector(a.x / x, a.y / x, a.z / x);
         }
         public static Vector operator *(Vector a, double x)
         {
-            Vector b = new Vector(a.x * x, a.y * x, a.z * x);
-            return b;
+            return new Vector(a.x * x, a.y * x, a.z * x);
         }
         public static Vector KreuzProdukt(Vector a, Vector b)
         {
-            Vector c = new Vector(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-            return c;
+            return new Vector(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         }
         public static double SkalarProdukt(Vector a, Vector b)
         {
@@ -81,8 +76,7 @@ namespace ldd2ldraw
             else
                 skalar2=Math.Acos(skalar2);
             Matrix m = new Matrix(v.x, v.y, v.z, skalar2);
-            Vector tmp = m.Mul(a);
-            if (b.IsEqual(tmp, 2))
+            if (b.IsEqual(m.Mul(a), 2))
                 return skalar2;
             else
                 return -skalar2;

@@ -77,8 +77,7 @@ namespace ldd2ldraw
         /// </summary>
         public int CompareTo(Group other)
         {
-            AlphanumComp ac = new AlphanumComp();
-            return ac.Compare(this.Name, other.Name);
+            return new AlphanumComp().Compare(this.Name, other.Name);
         }
     }
 
