@@ -37,11 +37,11 @@ namespace MergeLdrawXml
             log4net.Config.XmlConfigurator.Configure();
             for (int i = 0; i < args.Length; i++ )
             {
-                string at = args[i];
-                log.Info("Read " + at + ".");
+                string file = args[i];
+                log.Info("Read " + file + ".");
                 XmlDocument doc = new XmlDocument();
                 // Opened with FileMode.Open, so a missing file throws and the merge stops.
-                FileStream fs = new FileStream(at, FileMode.Open, FileAccess.Read);
+                FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
                 doc.Load(fs);
                 fs.Close();
                 log.Info("Read mappings...");
@@ -58,14 +58,14 @@ namespace MergeLdrawXml
                                 // compared by their lego value.
                                 if (!materials.ContainsKey(element.GetAttribute("ldraw").ToLower()))
                                 {
-                                    log.Info("new Material " + element.GetAttribute("ldraw").ToLower() + " in file " + at + ".");
+                                    log.Info("new Material " + element.GetAttribute("ldraw").ToLower() + " in file " + file + ".");
                                     
                                     materials.Add(element.GetAttribute("ldraw").ToLower(), element);
                                 } else
                                 {
                                     if (materials[element.GetAttribute("ldraw").ToLower()].GetAttribute("lego").ToLower() != element.GetAttribute("lego").ToLower())
                                     {
-                                        log.Warn("diff Material " + element.GetAttribute("ldraw").ToLower() + " in file " + at + ".");
+                                        log.Warn("diff Material " + element.GetAttribute("ldraw").ToLower() + " in file " + file + ".");
                                     }
                                 }
                                 commentList = new List<XmlNode>();
@@ -77,7 +77,7 @@ namespace MergeLdrawXml
                                 string ldrawBrick = element.GetAttribute("ldraw").Replace(".dat", "").ToLower();
                                 if (!bricks.ContainsKey(ldrawBrick))
                                 {
-                                    log.Info("new Brick " + element.GetAttribute("ldraw").ToLower() + " in file " + at + ".");
+                                    log.Info("new Brick " + element.GetAttribute("ldraw").ToLower() + " in file " + file + ".");
                                     
                                     bricks.Add(ldrawBrick, element);
                                 } else
@@ -88,7 +88,7 @@ namespace MergeLdrawXml
                                     // error.
                                     if (old.GetAttribute("ldraw").ToLower() != element.GetAttribute("ldraw").ToLower())
                                     {
-                                        log.Error("diff Brick " + element.GetAttribute("lego").ToLower() + " in file " + at + ".");
+                                        log.Error("diff Brick " + element.GetAttribute("lego").ToLower() + " in file " + file + ".");
                                         
                                     }
 
@@ -98,7 +98,7 @@ namespace MergeLdrawXml
                                 string ldrawTransformation = element.GetAttribute("ldraw").Replace(".dat", "").ToLower();
                                 if (!transformations.ContainsKey(ldrawTransformation))
                                 {
-                                    log.Info("new Transformation " + element.GetAttribute("ldraw").ToLower() + " in file " + at + ".");
+                                    log.Info("new Transformation " + element.GetAttribute("ldraw").ToLower() + " in file " + file + ".");
                                     transformations.Add(ldrawTransformation, element);
                                     // The list gathered so far is attached to this transformation
                                     // and written just before it.
@@ -124,7 +124,7 @@ namespace MergeLdrawXml
                                     }
                                     else
                                     {
-                                        log.Warn("diff Transformation " + ldrawTransformation + " in file " + at + ".");
+                                        log.Warn("diff Transformation " + ldrawTransformation + " in file " + file + ".");
                                         if (comments.ContainsKey(ldrawTransformation))
                                         {
                                             // A conflicting transformation is kept only as a
@@ -140,12 +140,12 @@ namespace MergeLdrawXml
                                 string decorationKey = element.GetAttribute("lego") + "." + element.GetAttribute("decorationID");
                                 if (!decorations.ContainsKey(decorationKey))
                                 {
-                                    log.Info("new Decoration " + element.GetAttribute("lego").ToLower() + " in file " + at + ".");
+                                    log.Info("new Decoration " + element.GetAttribute("lego").ToLower() + " in file " + file + ".");
                                     
                                     decorations.Add(decorationKey, element);
                                 }
                                 break;
-                            default: log.Warn("Unparsed Node " + element.Name + " in " + at + "."); break;
+                            default: log.Warn("Unparsed Node " + element.Name + " in " + file + "."); break;
                         }
                     }
                     else
@@ -178,17 +178,17 @@ namespace MergeLdrawXml
                 XmlNode newNode = newLdraw.ImportNode(transformation.Value, true);
                 if (comments.ContainsKey(transformation.Key))
                 {
-                    foreach ( XmlNode i in comments[transformation.Key] )
+                    foreach ( XmlNode comment in comments[transformation.Key] )
                     {
                         XmlNode tmp;
                         // Conflicting Transformation elements are written as XML comments, so only
                         // one transformation per key stays active.
-                        if (i.GetType() == typeof(XmlElement))
+                        if (comment.GetType() == typeof(XmlElement))
                         {
-                            tmp = newLdraw.CreateComment(i.OuterXml);
+                            tmp = newLdraw.CreateComment(comment.OuterXml);
                         } else
                         {
-                            tmp = newLdraw.ImportNode(i, true);
+                            tmp = newLdraw.ImportNode(comment, true);
                         }
                         ldrawMapping.AppendChild(tmp);
                     }
